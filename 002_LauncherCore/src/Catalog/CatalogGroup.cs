@@ -1,0 +1,4 @@
+namespace Launcher.Core.Catalog;
+
+/// <summary>Группа в каталоге.</summary>
+public sealed record CatalogGroup(string Id, LocalizedText Title);
