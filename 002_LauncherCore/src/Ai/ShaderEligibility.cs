@@ -43,11 +43,11 @@ namespace Launcher.Core.Ai
 
             var tier = PerformanceTierHeuristic.Classify(specs);
 
-            // Full needs the Ultra tier, full VRAM and 8 threads; Light needs at least the Old
-            // tier, light VRAM and 6 threads.
+            // Full needs the Ultra tier, full VRAM and 8 threads; Light needs at least the Medium
+            // tier (Low forces fast graphics), light VRAM and 6 threads.
             var allowance = tier is PerformanceTier.Ultra && bestGpu.VramMb >= minFull && specs.RamGb >= minRam && specs.Cpu.LogicalProcessors >= 8
                 ? ShaderAllowance.Full
-                : tier >= PerformanceTier.Old && bestGpu.VramMb >= minLight && specs.RamGb >= minRam && specs.Cpu.LogicalProcessors >= 6
+                : tier >= PerformanceTier.Medium && bestGpu.VramMb >= minLight && specs.RamGb >= minRam && specs.Cpu.LogicalProcessors >= 6
                     ? ShaderAllowance.Light
                     : ShaderAllowance.None;
 

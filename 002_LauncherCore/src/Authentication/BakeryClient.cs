@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Launcher.Core.Diagnostics;
 
 namespace Launcher.Core.Authentication;
 

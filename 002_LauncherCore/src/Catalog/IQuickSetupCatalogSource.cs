@@ -11,3 +11,6 @@ public interface IQuickSetupCatalogSource
     /// <summary>Resolve a catalog.</summary>
     Task<QuickSetupCatalogResult> GetAsync(CancellationToken ct = default);
 }
+
+/// <summary>A resolved catalog and where it came from.</summary>
+public sealed record QuickSetupCatalogResult(QuickSetupCatalog Catalog, CatalogOrigin Origin);

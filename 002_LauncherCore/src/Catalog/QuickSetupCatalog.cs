@@ -16,4 +16,4 @@ public sealed record QuickSetupCatalog(
     IReadOnlyList<CatalogOneOf> OneOf,
     IReadOnlyList<CatalogKnownConflict> KnownConflicts,
     IReadOnlyList<CatalogShader> Shaders,
-    CatalogShaderMin ShaderMin);
+    ShaderMin ShaderMin);

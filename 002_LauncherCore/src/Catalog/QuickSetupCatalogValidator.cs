@@ -103,7 +103,7 @@ public static partial class QuickSetupCatalogValidator
             var project = ReadRequiredString(item, "project", p); ValidateId(project, p + ".project");
             // This allowlist applies only to the pellatia source. Modrinth projects need only a
             // valid identifier.
-            if (source == "pellatia" && !Launcher.Core.Mods.PellaTiaProjects.IsAllowed(project)) Fail(p + ".project", "is not on the PellaTia project allowlist");
+            if (source == "pellatia" && !Launcher.Core.Mods.PellaTiaMods.Allowlist.Contains(project)) Fail(p + ".project", "is not on the PellaTia project allowlist");
             var group = ReadRequiredString(item, "group", p); if (!groupIds.Contains(group)) Fail(p + ".group", "must name a declared group");
             var minTier = ReadTier(item, "minTier", p);
             string? groupSelection = null; if (item.TryGetProperty("oneOf", out var selItem)) { groupSelection = ReadString(selItem, p + ".oneOf"); if (!oneOfIds.Contains(groupSelection)) Fail(p + ".oneOf", "must name a declared oneOf"); }

@@ -13,6 +13,18 @@ namespace Launcher.Core.Minecraft;
 public sealed record GameExitedEventArgs(string InstanceId, int ExitCode, bool Crashed);
 
 /// <summary>
+/// Event args for when a launched game process starts.
+/// </summary>
+/// <param name="InstanceId">The instance ID.</param>
+public sealed record GameStartedEventArgs(string InstanceId);
+
+/// <summary>
+/// One step of a launch.
+/// </summary>
+/// <param name="Stage">The stage the launch has reached.</param>
+public sealed record LaunchProgress(string Stage);
+
+/// <summary>
 /// Launches game instances and tracks their running processes.
 /// </summary>
 public interface IGameLauncher
