@@ -109,7 +109,7 @@ public sealed class AnthropicSdkTransport : IAiTransport
             {
                 foreach (var r in req.EnumerateArray())
                 {
-                    var s = r.GetString();
+                    var s = r.ValueKind == JsonValueKind.String ? r.GetString() : null;
                     // Non-string entries in "required" give null here and are skipped, not sent as
                     // nulls.
                     if (s is not null) { required.Add(s); }
