@@ -55,7 +55,7 @@ public sealed class VaultTokenStore : ITokenStore, IAnthropicKeyStore
 				if (doc.Version == CurrentVersion) return new(DocStatus.Current, doc);
 			}
 		}
-		catch (Exception ex) when (ex is JsonException or ArgumentException)
+		catch (JsonException)
 		{
 		}
 		return new(DocStatus.Corrupt, new TokenDocument());
