@@ -220,7 +220,8 @@ public static class ModJavaRequirements
             using Stream s = meta.Open();
             using JsonDocument doc = JsonDocument.Parse(s, Lenient);
             JsonElement root = doc.RootElement;
-            if (!root.TryGetProperty("depends", out JsonElement depends) ||
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty("depends", out JsonElement depends) ||
                 depends.ValueKind != JsonValueKind.Object ||
                 !depends.TryGetProperty("java", out JsonElement java))
             {

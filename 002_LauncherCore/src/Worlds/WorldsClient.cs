@@ -105,10 +105,12 @@ public sealed class WorldsClient : IWorldsClient
         // throws JsonException instead of WorldsApiException.
         if (!response.IsSuccessStatusCode)
         {
-            WorldsProblemBody? problem = await response.Content
-                .ReadFromJsonAsync<WorldsProblemBody>(Json, ct).ConfigureAwait(false);
-            // A missing or null problem body still yields a WorldsApiException carrying the status
-            // code, with generic code and message.
+            WorldsProblemBody? problem = response.Content.Headers.ContentLength == 0
+                ? null
+                : await response.Content
+                    .ReadFromJsonAsync<WorldsProblemBody>(Json, ct).ConfigureAwait(false);
+            // An empty, missing or null problem body still yields a WorldsApiException carrying the
+            // status code, with generic code and message.
             throw new WorldsApiException(
                 (int)response.StatusCode,
                 problem?.Error.Code ?? "request_failed",

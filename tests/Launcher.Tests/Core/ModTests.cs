@@ -29,6 +29,7 @@ public sealed class ModTests : IDisposable
         File.WriteAllBytes(Path.Combine(_dir, "modern.jar"), Jar("""{"depends":{"java":">=21",}} // trailing"""));
         File.WriteAllBytes(Path.Combine(_dir, "legacy.jar"), Jar(null, ("META-INF/jars/old.jar", Jar("""{"depends":{"java":["<=17"]}}"""))));
         File.WriteAllBytes(Path.Combine(_dir, "broken.jar"), [1, 2, 3]);
+        File.WriteAllBytes(Path.Combine(_dir, "array.jar"), Jar("""["not","an","object"]"""));
 
         Assert.Equal(["modern.jar"], ModJavaRequirements.FindIncompatibleJars(_dir, 17));
         Assert.Equal(["legacy.jar"], ModJavaRequirements.FindIncompatibleJars(_dir, 21));
