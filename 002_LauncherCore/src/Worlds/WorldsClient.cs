@@ -101,21 +101,29 @@ public sealed class WorldsClient : IWorldsClient
         using HttpResponseMessage response = await _http
             .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
             .ConfigureAwait(false);
-        // Error bodies are parsed with the strict options; a problem body with extra properties
-        // throws JsonException instead of WorldsApiException.
+        // Error bodies are parsed with the strict options; a body that is not a problem body
+        // (not JSON, or with extra properties) is treated as missing.
         if (!response.IsSuccessStatusCode)
         {
-            WorldsProblemBody? problem = response.Content.Headers.ContentLength == 0
-                ? null
-                : await response.Content
-                    .ReadFromJsonAsync<WorldsProblemBody>(Json, ct).ConfigureAwait(false);
-            // An empty, missing or null problem body still yields a WorldsApiException carrying the
-            // status code, with generic code and message.
+            WorldsProblemBody? problem;
+            try
+            {
+                problem = response.Content.Headers.ContentLength == 0
+                    ? null
+                    : await response.Content
+                        .ReadFromJsonAsync<WorldsProblemBody>(Json, ct).ConfigureAwait(false);
+            }
+            catch (JsonException)
+            {
+                problem = null;
+            }
+            // An empty, missing, null or unreadable problem body still yields a WorldsApiException
+            // carrying the status code, with generic code and message.
             throw new WorldsApiException(
                 (int)response.StatusCode,
-                problem?.Error.Code ?? "request_failed",
-                problem?.Error.Message ?? "The Worlds request could not be completed.",
-                problem?.Error.RequestId);
+                problem?.Error?.Code ?? "request_failed",
+                problem?.Error?.Message ?? "The Worlds request could not be completed.",
+                problem?.Error?.RequestId);
         }
 
         // With ResponseHeadersRead the body is streamed, so cancellation and strict parsing apply

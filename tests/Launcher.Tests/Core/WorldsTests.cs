@@ -54,10 +54,13 @@ public sealed class WorldsTests
         var client = new WorldsClient(new HttpClient(handler) { BaseAddress = WorldsApiEndpoint.Production });
         var problem = await Assert.ThrowsAsync<WorldsApiException>(() => client.GetStatusAsync("tok", "w1"));
         Assert.Equal((404, "not_found", "r1"), (problem.StatusCode, problem.Code, problem.RequestId));
-        var empty = await Assert.ThrowsAsync<WorldsApiException>(() =>
-            new WorldsClient(new HttpClient(new RecordingHandler(HttpStatusCode.BadGateway, "")) { BaseAddress = WorldsApiEndpoint.Production })
-                .GetStatusAsync("tok", "w1"));
-        Assert.Equal((502, "request_failed", "The Worlds request could not be completed.", null), (empty.StatusCode, empty.Code, empty.Message, empty.RequestId));
+        foreach (var body in new[] { "", "<html>Bad Gateway</html>", "{}" })
+        {
+            var empty = await Assert.ThrowsAsync<WorldsApiException>(() =>
+                new WorldsClient(new HttpClient(new RecordingHandler(HttpStatusCode.BadGateway, body)) { BaseAddress = WorldsApiEndpoint.Production })
+                    .GetStatusAsync("tok", "w1"));
+            Assert.Equal((502, "request_failed", "The Worlds request could not be completed.", null), (empty.StatusCode, empty.Code, empty.Message, empty.RequestId));
+        }
 
         var (strict, _) = Client("""{"worldId":"w1","endpoints":[],"callerAccess":[],"extra":1}""");
         await Assert.ThrowsAsync<JsonException>(() => strict.GetStatusAsync("tok", "w1"));
