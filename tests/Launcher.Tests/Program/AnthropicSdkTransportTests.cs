@@ -27,7 +27,7 @@ public sealed class AnthropicSdkTransportTests : IDisposable
         return new VaultTokenStore(vault);
     }
 
-    private static async Task<List<AiStreamEvent>> SendAsync(VaultTokenStore keys)
+    private static async Task<List<AiStreamEvent>> SendAsync(VaultTokenStore keys, CancellationToken ct = default)
     {
         var schema = JsonDocument.Parse("""{"type":"object","additionalProperties":false,"properties":{"q":{"type":"string"}},"required":["q",1]}""").RootElement;
         var history = new[]
@@ -37,7 +37,7 @@ public sealed class AnthropicSdkTransportTests : IDisposable
             new AiTurn(AiRole.User, [new AiToolResultBlock("tu0", "none", IsError: true)]),
         };
         var events = new List<AiStreamEvent>();
-        await foreach (var ev in new AnthropicSdkTransport(keys).StreamAsync(history, [new AiToolDef("find", "Finds.", schema)], "Be brief."))
+        await foreach (var ev in new AnthropicSdkTransport(keys).StreamAsync(history, [new AiToolDef("find", "Finds.", schema)], "Be brief.", ct))
             events.Add(ev);
         return events;
     }
@@ -90,6 +90,9 @@ public sealed class AnthropicSdkTransportTests : IDisposable
         var done = Assert.IsType<AiTurnComplete>(events[1]);
         Assert.Equal("tool_use", done.StopReason);
         Assert.Equal("y", Assert.IsType<AiToolUseBlock>(done.Blocks[1]).Input.GetProperty("q").GetString());
+
+        listener.Stop();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SendAsync(Keys("""{"v":1,"anthropicKey":"k"}"""), new CancellationToken(true)));
     }
 
     [Fact]

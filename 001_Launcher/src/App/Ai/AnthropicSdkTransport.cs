@@ -53,7 +53,7 @@ public sealed class AnthropicSdkTransport : IAiTransport
             System = systemPrompt,
             Tools = BuildTools(tools),
             Messages = BuildMessages(history),
-        });
+        }, ct);
 
         // Text blocks are kept in order alongside tool-use blocks, and their text is also joined
         // for the single delta below. Block kinds other than text and tool use are dropped.
