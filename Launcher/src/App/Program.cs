@@ -7,7 +7,7 @@ using Launcher.Platform.Linux.Secrets;
 using Launcher.Platform.Linux.Specs;
 using Microsoft.Extensions.Logging;
 
-// The launcher's start: dotnet run --project 001_Launcher -- [prompt words]
+// The launcher's start: dotnet run --project Launcher -- [prompt words]
 var home = Environment.GetEnvironmentVariable("PELLATIA_HOME")
     ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".pellatia");
 using var logging = LoggerFactory.Create(builder => builder.AddConsole());
