@@ -84,7 +84,7 @@ public sealed class AnthropicSdkTransport : IAiTransport
 
         // AiTurnComplete is always the last event. A missing stop reason is reported as
         // "end_turn", so callers always get a non-null reason.
-        yield return new AiTurnComplete(blocks, (string)(message.StopReason ?? "end_turn"));
+        yield return new AiTurnComplete(blocks, message.StopReason ?? "end_turn");
     }
 
     /// <summary>

@@ -234,7 +234,7 @@ public sealed class FileSecretVault : ISecretVault
 		var cutoff = _time.GetUtcNow().UtcDateTime - StaleTempAge;
 		// The pattern ends in "*tmp" without a dot, so any tokens.json.* name ending in tmp
 		// matches, not only the GUID temps.
-		foreach (var tmp in System.IO.Directory.EnumerateFiles(Directory, "tokens.json.*tmp"))
+		foreach (var tmp in System.IO.Directory.EnumerateFiles(Directory, FileName + ".*tmp"))
 		{
 			try
 			{

@@ -23,10 +23,10 @@ public sealed class KeyringSecretVault : IVerifiableSecretVault
 	public const string SecretLabel = "Craft Client sign-in";
 
 	/// <summary>The <c>app</c> attribute — part of the item's identity, so this value must never change.</summary>
-	public static readonly KeyValuePair<string, string> Attribute1 = new("app", SchemaName);
+	public static readonly KeyValuePair<string, string> AppAttribute = new("app", SchemaName);
 
-	/// <summary>The <c>store</c> attribute — stable identity, same rule as <see cref="Attribute1"/>.</summary>
-	public static readonly KeyValuePair<string, string> Attribute2 = new("store", "tokens");
+	/// <summary>The <c>store</c> attribute — stable identity, same rule as <see cref="AppAttribute"/>.</summary>
+	public static readonly KeyValuePair<string, string> StoreAttribute = new("store", "tokens");
 
 	private readonly Storage _storage;
 
@@ -65,8 +65,8 @@ public sealed class KeyringSecretVault : IVerifiableSecretVault
 				SchemaName,
 				Collection,
 				SecretLabel,
-				Attribute1,
-				Attribute2)
+				AppAttribute,
+				StoreAttribute)
 			.Build();
 	}
 

@@ -58,7 +58,7 @@ internal static class SecretFiles
 			Share = FileShare.None, // window for a partially written file stays closed
 		};
 		if (!OperatingSystem.IsWindows())
-			options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+			options.UnixCreateMode = FileMode;
 
 		using (var fs = new FileStream(path, options))
 		{
@@ -69,7 +69,7 @@ internal static class SecretFiles
 		}
 
 		if (!OperatingSystem.IsWindows() && File.GetUnixFileMode(path) != FileMode)
-			File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+			File.SetUnixFileMode(path, FileMode);
 	}
 
 	/// <summary>Correct <paramref name="path"/>'s mode if it drifted from 0600 (no-op if already correct, or on Windows).</summary>
@@ -78,7 +78,7 @@ internal static class SecretFiles
 		if (OperatingSystem.IsWindows())
 			return;
 		if (File.GetUnixFileMode(path) != FileMode)
-			File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+			File.SetUnixFileMode(path, FileMode);
 	}
 
 	/// <summary>

@@ -81,9 +81,9 @@ public static class SecretVaultSelector
 	internal static string Describe(Exception ex)
 	{
 		static string One(Exception e) => e.GetType().Name + ": " + e.Message.ReplaceLineEndings(" ");
-		var insider = ex.GetBaseException();
+		var innermost = ex.GetBaseException();
 		// When there is no inner exception the message is printed once, not twice.
-		return ReferenceEquals(insider, ex) ? One(ex) : One(ex) + " ← " + One(insider);
+		return ReferenceEquals(innermost, ex) ? One(ex) : One(ex) + " ← " + One(innermost);
 	}
 
 	private static ISecretVault ProbeKeyring(Func<ISecretVault> keyringFactory, FileSecretVault fileVault, ILogger log, ProbeState state)
