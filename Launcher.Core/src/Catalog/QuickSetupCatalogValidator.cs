@@ -197,11 +197,11 @@ public static partial class QuickSetupCatalogValidator
         var parts = value.Split('.'); int major = 0, minor = 0;
         // NumberStyles.None rejects signs and whitespace. TryParse fails only when a component
         // overflows Int32, as in "99999999999.0".
-        if (!int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out major) || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out minor) || (parts.Length == 3 && !int.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out var patch))) Fail("$.minLauncherVersion", "contains a version component outside the numeric range");
-        var patch2 = parts.Length == 3 ? int.Parse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture) : 0;
+        if (!int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out major) || !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out minor) || (parts.Length == 3 && !int.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out _))) Fail("$.minLauncherVersion", "contains a version component outside the numeric range");
+        var patch = parts.Length == 3 ? int.Parse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture) : 0;
         // The Version constructor throws on negative components. This maps any such case to the
         // same rule message.
-        try { return new Version(major, minor, patch2); } catch { Fail("$.minLauncherVersion", "contains a version component outside the numeric range"); return default!; }
+        try { return new Version(major, minor, patch); } catch { Fail("$.minLauncherVersion", "contains a version component outside the numeric range"); return default!; }
     }
     private static bool TryParseRunningVersion(string value, out Version version)
     {

@@ -6,7 +6,7 @@ public static class WorldsApiEndpoint
     /// <summary>Production Worlds v1 endpoint.</summary>
     public static readonly Uri Production = new("https://api.worlds.example/api/");
 
-    /// <summary>Development canary endpoint approved for Phase 4 private testing.</summary>
+    /// <summary>Development canary endpoint approved for private testing.</summary>
     public static readonly Uri PrivateCanary = new("https://dev.worlds.example/api/");
 
     /// <summary>Resolves the request URI without changing host, scheme, or port.</summary>
@@ -23,7 +23,7 @@ public static class WorldsApiEndpoint
         if (!privateCanaryEnabled)
         {
             throw new InvalidOperationException(
-                "A Worlds API override requires the private Phase 4 canary flag.");
+                "A Worlds API override requires the private canary flag.");
         }
 
         // Every part of the override must match the canary: https, default port, no user info,

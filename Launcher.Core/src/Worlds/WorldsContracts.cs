@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Launcher.Core.Minecraft;
 
 namespace Launcher.Core.Worlds;
 
@@ -39,7 +40,7 @@ public sealed record WorldsLaunchSession(
     /// "Host:Port", for example "play.example:19132".
     /// </summary>
     [JsonIgnore]
-    public string ServerAddress => Port == 25565 ? Host : $"{Host}:{Port}";
+    public string ServerAddress => Port == GameServerLogParser.DefaultPort ? Host : $"{Host}:{Port}";
 
     /// <summary>
     /// Client clock freshness predicate. The client clock is compared only to
